@@ -36,6 +36,26 @@ public class RaceCalc
     };
 }
 
+/// <summary>One pool's figures (win, place or forecast) inside a race's calculation.</summary>
+public class PoolCalc
+{
+    public double Pool;
+    public double Charity;
+    public double Net;
+    public double Units;
+    public double Tickets;
+    public Dictionary<string, double> UnitsByHorse = new();
+    public Dictionary<string, double> UnitsByCombo = new();
+    public Dictionary<string, double> Projected = new();
+    public Dictionary<string, double> Dividends = new();
+    public double Payouts;
+    public double Retained;
+    public double Breakage;
+    public int Places;
+    public List<int> Placed = new();
+    public List<string> Combos = new();
+}
+
 public class OddsInfo
 {
     public double N;

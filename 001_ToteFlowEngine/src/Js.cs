@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Numerics;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace ToteFlow.Engine;
@@ -100,7 +101,7 @@ public static class Js {
       case null: return 0;
       case JsonValue val: {
         switch (val.GetValueKind()) {
-          case System.Text.Json.JsonValueKind.Number: return val.GetValue<double>();
+          case System.Text.Json.JsonValueKind.Number: return val.Deserialize<double>();
           case System.Text.Json.JsonValueKind.True: return 1;
           case System.Text.Json.JsonValueKind.False: return 0;
           case System.Text.Json.JsonValueKind.String: return NumStr(val.GetValue<string>());
@@ -139,7 +140,7 @@ public static class Js {
           case System.Text.Json.JsonValueKind.False: return false;
           case System.Text.Json.JsonValueKind.True: return true;
           case System.Text.Json.JsonValueKind.Number: {
-            double d = val.GetValue<double>();
+            double d = val.Deserialize<double>();
             return d != 0 && !double.IsNaN(d);
           }
           // Only the empty string is falsey; "0" and "false" are truthy.
@@ -157,7 +158,7 @@ public static class Js {
       case JsonValue val:
         switch (val.GetValueKind()) {
           case System.Text.Json.JsonValueKind.String: return val.GetValue<string>();
-          case System.Text.Json.JsonValueKind.Number: return Str(val.GetValue<double>());
+          case System.Text.Json.JsonValueKind.Number: return Str(val.Deserialize<double>());
           case System.Text.Json.JsonValueKind.True: return "true";
           case System.Text.Json.JsonValueKind.False: return "false";
           case System.Text.Json.JsonValueKind.Null: return ifNull;
@@ -191,7 +192,7 @@ public static class Js {
   public static bool StrictEquals(JsonNode? v, object choice) {
     if (choice is string s) return IsString(v) && v!.GetValue<string>() == s;
     // Only string, double and int choices can match. Numbers compare as doubles, so 1 matches 1.0.
-    if (choice is double or int) return IsNumber(v) && v!.GetValue<double>() == Convert.ToDouble(choice, Inv);
+    if (choice is double or int) return IsNumber(v) && v!.Deserialize<double>() == Convert.ToDouble(choice, Inv);
     return false;
   }
 

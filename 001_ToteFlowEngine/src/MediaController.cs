@@ -33,7 +33,7 @@ public sealed class MediaController
     public MediaController(string defaultFolder, Action<string, JsonNode> broadcast)
     { this.defaultFolder = defaultFolder; this.broadcast = broadcast; }
 
-    public string Folder(JsonObject cfg) => Js.Truthy(cfg["folder"]) ? Path.GetFullPath(Js.S(cfg["folder"], "")) : defaultFolder;
+    public string Folder(JsonObject cfg) => Js.Truthy(cfg["folder"]) ? Path.GetFullPath(Js.ToText(cfg["folder"], "")) : defaultFolder;
     public JsonArray List(JsonObject cfg) => ListVideos(Folder(cfg));
     public JsonObject StatusSnapshot() { lock (gate) return (JsonObject)Status.DeepClone(); }
 
@@ -44,7 +44,7 @@ public sealed class MediaController
         broadcast("mediaStatus", snapshot);
     }
 
-    private string S(string k) { lock (gate) return Js.S(Status[k], ""); }
+    private string S(string k) { lock (gate) return Js.ToText(Status[k], ""); }
 
     // ---- library ------------------------------------------------------
 
@@ -162,7 +162,7 @@ public sealed class MediaController
         var folder = Folder(cfg);
         var full = ResolveFile(folder, file) ?? throw new Exception("Video not found: " + file);
         var ext = Path.GetExtension(full).ToLowerInvariant();
-        var player = Js.S(cfg["player"], "") == "vlc" ? "vlc" : "display";
+        var player = Js.ToText(cfg["player"], "") == "vlc" ? "vlc" : "display";
         if (player == "display" && !BrowserExt.Contains(ext))
             throw new Exception($"The TV display cannot play {Path.GetExtension(full)} files. Convert to MP4, or switch the player to VLC.");
 
@@ -199,7 +199,7 @@ public sealed class MediaController
         if (state is "idle" or "ended")
         {
             if (cmd == "restart" && S("file") != "")
-            { string? rid; lock (gate) rid = Js.IsNull(Status["raceId"]) ? null : Js.S(Status["raceId"], ""); await Play(cfg, S("file"), rid); return; }
+            { string? rid; lock (gate) rid = Js.IsNull(Status["raceId"]) ? null : Js.ToText(Status["raceId"], ""); await Play(cfg, S("file"), rid); return; }
             throw new Exception("Nothing is playing.");
         }
 
@@ -255,14 +255,14 @@ public sealed class MediaController
         if (S("player") != "display" || S("state") == "idle") return;
         lock (gate) tvSeen = true;
         var patch = new JsonObject { ["time"] = NumOr0(r["time"]), ["duration"] = NumOr0(r["duration"]) };
-        var st = Js.S(r["state"], "");
+        var st = Js.ToText(r["state"], "");
         if (st == "ended") patch["state"] = "ended";
         else if (st == "error")
         {
             // A playback error on the TV ends the session, so restart is offered instead of pause
             // or seek.
             patch["state"] = "idle";
-            broadcast("toast", new JsonObject { ["error"] = true, ["message"] = "The TV display could not play the video" + (Js.Truthy(r["message"]) ? ": " + Js.S(r["message"], "") : "") });
+            broadcast("toast", new JsonObject { ["error"] = true, ["message"] = "The TV display could not play the video" + (Js.Truthy(r["message"]) ? ": " + Js.ToText(r["message"], "") : "") });
         }
         else if (st == "blocked")
             broadcast("toast", new JsonObject { ["error"] = true, ["message"] = "The TV display blocked autoplay - click once on the display window." });
@@ -275,7 +275,7 @@ public sealed class MediaController
 
     private void StartVlc(JsonObject cfg, string full)
     {
-        var vlcPath = FindVlc(Js.S(cfg["vlcPath"], ""));
+        var vlcPath = FindVlc(Js.ToText(cfg["vlcPath"], ""));
         if (vlcPath is null)
         {
             SetStatus(new JsonObject { ["state"] = "idle" });
@@ -284,9 +284,8 @@ public sealed class MediaController
         // Screen numbers in config are 1-based and VLC's are 0-based; missing or 0 means the first
         // screen.
         var screen = Js.Num(cfg["vlcScreen"]); if (screen == 0 || double.IsNaN(screen)) screen = 1;
-        // A volume of 0 is treated as unset and plays at full, so VLC cannot start muted from
-        // config.
-        var volFrac = Js.Num(cfg["volume"]); if (volFrac == 0 || double.IsNaN(volFrac)) volFrac = 1;
+        // Only a missing or unreadable volume plays at full; 0 starts VLC muted, as the TV does.
+        var volFrac = Js.Num(cfg["volume"]); if (Js.IsNull(cfg["volume"]) || double.IsNaN(volFrac)) volFrac = 1;
 
         var psi = new System.Diagnostics.ProcessStartInfo(vlcPath) { UseShellExecute = false };
         var args = new[] {

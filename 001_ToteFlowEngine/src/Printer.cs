@@ -331,8 +331,8 @@ public sealed class Printer
             b.Bold(true).Line("*** REPRINT ***").Bold(false);
         }
 
-        b.Bold(true).Line(Js.S(ev["name"]).ToUpperInvariant()).Bold(false);
-        var line2 = string.Join(" - ", new[] { Js.Or(ev["venue"]), Js.Truthy(ev["date"]) ? FmtDate(Js.S(ev["date"])) : "" }.Where(x => x != ""));
+        b.Bold(true).Line(Js.ToText(ev["name"]).ToUpperInvariant()).Bold(false);
+        var line2 = string.Join(" - ", new[] { Js.Or(ev["venue"]), Js.Truthy(ev["date"]) ? FmtDate(Js.ToText(ev["date"])) : "" }.Where(x => x != ""));
         if (line2 != "")
         {
             b.Line(line2);
@@ -347,12 +347,12 @@ public sealed class Printer
         b.Rule();
         if (Js.Truthy(ev["ticketFooter"]))
         {
-            b.Line(Js.S(ev["ticketFooter"]));
+            b.Line(Js.ToText(ev["ticketFooter"]));
         }
 
         if (Js.Truthy(ev["charityName"]))
         {
-            b.Line("Supporting " + Js.S(ev["charityName"]));
+            b.Line("Supporting " + Js.ToText(ev["charityName"]));
         }
     }
 
@@ -436,7 +436,7 @@ public sealed class Printer
     private static void Header(Bytes b, ToteState st, string title)
     {
         var ev = st.Event;
-        b.Align("center").Bold(true).Big(true).Line(title).Big(false).Line(Js.S(ev["name"])).Bold(false);
+        b.Align("center").Bold(true).Big(true).Line(title).Big(false).Line(Js.ToText(ev["name"])).Bold(false);
         b.Line(string.Join(" - ", new[] { Js.Or(ev["venue"]), Js.Or(ev["date"]) }.Where(x => x != "")));
         b.Line("Printed " + FmtTime(Js.Now())).Align("left").Rule("=");
     }
@@ -605,10 +605,10 @@ public sealed class Printer
         await chain.WaitAsync();
         try
         {
-            var mode = Js.S(cfg["mode"]);
+            var mode = Js.ToText(cfg["mode"]);
             if (mode == "network")
             {
-                await SendNetwork(Js.S(cfg["networkHost"]), Js.Num(cfg["networkPort"]), buffer);
+                await SendNetwork(Js.ToText(cfg["networkHost"]), Js.Num(cfg["networkPort"]), buffer);
             }
             else if (mode == "windows")
             {
@@ -616,7 +616,7 @@ public sealed class Printer
                 {
                     // Fail with a friendly message rather than let a stalled
                     // spooler hold up every other job for the rest of the event.
-                    await Task.Run(() => WinSpool.Print(Js.S(cfg["windowsPrinter"]), buffer)).WaitAsync(TimeSpan.FromSeconds(30));
+                    await Task.Run(() => WinSpool.Print(Js.ToText(cfg["windowsPrinter"]), buffer)).WaitAsync(TimeSpan.FromSeconds(30));
                 }
                 catch (TimeoutException)
                 {
@@ -674,7 +674,7 @@ public sealed class Printer
     {
         // Every job starts with Init, so each one resets the printer and its code page whatever
         // the previous job left set.
-        var b = new Bytes(Js.S(cfg["profile"]), Js.Num(cfg["width"])).Init();
+        var b = new Bytes(Js.ToText(cfg["profile"]), Js.Num(cfg["width"])).Init();
         fn(b);
         return b.ToArray();
     }
@@ -720,7 +720,7 @@ public sealed class Printer
         var cfg = st.Printer;
         return Send(cfg, Build(cfg, b =>
         {
-            b.Align("center").Bold(true).Line("BARCODE TEST").Bold(false).Line(Js.S(cfg["profile"])).Raw(0x0A);
+            b.Align("center").Bold(true).Line("BARCODE TEST").Bold(false).Line(Js.ToText(cfg["profile"])).Raw(0x0A);
             foreach (var c in new[] { "0001", "1234", "9876" })
             {
                 b.Barcode(c).Raw(0x0A);
@@ -765,7 +765,7 @@ public sealed class Printer
                 var o = (row as JsonObject) ?? new();
                 // A row that is not an object is treated as an empty one, so its fields print as
                 // defaults instead of failing.
-                b.Bold(true).Line(Js.S(o["terminal"], "undefined").ToUpperInvariant()).Bold(false);
+                b.Bold(true).Line(Js.ToText(o["terminal"], "undefined").ToUpperInvariant()).Bold(false);
                 b.Lr("Float", ToteCore.Money(Js.Num(o["float"]))).Lr("Cash sales", ToteCore.Money(Js.Num(o["cashSales"])))
                     .Lr("Card sales", ToteCore.Money(Js.Num(o["cardSales"]))).Lr("Winnings paid", "-" + ToteCore.Money(Js.Num(o["paid"])));
                 b.Bold(true).Lr("Expected in drawer", ToteCore.Money(Js.Num(o["expected"]))).Bold(false);

@@ -11,7 +11,7 @@ public class ToteState
 
     // ----- typed convenience accessors -----
     public double EvNum(string k) => Js.Num(Event[k]);
-    public string EvStr(string k) => Js.S(Event[k]);
+    public string EvStr(string k) => Js.ToText(Event[k]);
     public bool EvBool(string k) => Js.Truthy(Event[k]);
     /// <summary>
     /// True unless the key holds a JSON false literal; a missing key, null, 0 or "false" string all

@@ -191,11 +191,10 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
     /// <summary>Recent audit entries, newest first (capped so a long-running laptop stays responsive).</summary>
     public List<JsonObject> ListAudit(string? limit)
     {
-        // A limit that is missing, not numeric or zero means 200. Larger values are capped at
-        // 2000. Example: "5000" gives 2000. A negative value is passed through unchanged, and in
-        // sqlite a negative LIMIT means no limit.
+        // A limit that is missing, not numeric or below 1 means 200. Larger values are capped at
+        // 2000. Example: "5000" gives 2000, and "-1" gives 200.
         var n = Js.NumStr(limit ?? "");
-        if (limit == null || double.IsNaN(n) || n == 0) n = 200;
+        if (limit == null || double.IsNaN(n) || n < 1) n = 200;
         var cap = (long)Math.Min(n, 2000);
         return Query("SELECT id, at, terminal, action, detail FROM audit ORDER BY id DESC LIMIT ?", cap)
             .Select(r => new JsonObject { ["id"] = L(r["id"]), ["at"] = L(r["at"]), ["terminal"] = Sx(r["terminal"]),
@@ -526,7 +525,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
     /// <summary>Canonical odds text, "" when unreadable.</summary>
     private static string NormOdds(JsonNode? v)
     {
-        var o = ToteCore.ParseOdds(Js.IsNull(v) ? "" : Js.S(v));
+        var o = ToteCore.ParseOdds(Js.IsNull(v) ? "" : Js.ToText(v));
         return o == null ? "" : o.Text;
     }
 
@@ -588,7 +587,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             cur.maxNo = Math.Max(cur.maxNo, sels.Where(Js.IsFinite).DefaultIfEmpty(double.NegativeInfinity).Max());
             sold[rid] = cur;
         }
-        var kept = new HashSet<string>(list.Select(r => Js.S(r?["id"])));
+        var kept = new HashSet<string>(list.Select(r => Js.ToText(r?["id"])));
         foreach (var (id, race) in existing)
         {
             if (kept.Contains(id)) continue;
@@ -611,9 +610,9 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var odds = NormOdds(x["odds"]);
                 // Odds that were typed in but cannot be read are rejected rather than saved as
                 // blank. Blank odds are allowed.
-                if (Js.Truthy(x["odds"]) && Js.S(x["odds"]).Trim().Length > 0 && odds == "")
-                    throw new UserError($"Race {number}, horse {Js.S(x["no"], "undefined")}: "
-                        + $"\"{Js.S(x["odds"])}\" isn’t a price I understand. Use e.g. 5/1, 11/4, evens or 3.5.", 400);
+                if (Js.Truthy(x["odds"]) && Js.ToText(x["odds"]).Trim().Length > 0 && odds == "")
+                    throw new UserError($"Race {number}, horse {Js.ToText(x["no"], "undefined")}: "
+                        + $"\"{Js.ToText(x["odds"])}\" isn’t a price I understand. Use e.g. 5/1, 11/4, evens or 3.5.", 400);
                 var nm = Js.Or(x["name"]);
                 var ow = Js.Or(x["owner"]);
                 return new Runner
@@ -625,7 +624,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                     OwnerPaid = Js.IsTrue(x["ownerPaid"]),
                 };
             }).ToList();
-            var id = Js.S(row["id"]);
+            var id = Js.ToText(row["id"]);
             existing.TryGetValue(id, out var old);
             sold.TryGetValue(id, out var sale);
             var hadTickets = sold.ContainsKey(id);
@@ -877,7 +876,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             var t = Ticket(serial) ?? throw new UserError("Ticket not found.", 404);
             if (t.PaidAt == null) throw new UserError($"Ticket {t.Code} has not been paid.", 400);
             Exec("UPDATE tickets SET paid_at = NULL, paid_amount = 0, paid_by = NULL WHERE serial = ?", t.Serial);
-            var why = Js.Truthy(reason) ? Js.S(reason) : "";
+            var why = Js.Truthy(reason) ? Js.ToText(reason) : "";
             // The reason is cut to 200 characters in the log.
             Audit("pay.undo", $"Ticket {t.Code} payment of {ToteCore.Money(t.PaidAmount)} undone" + (why != "" ? $": {(why.Length > 200 ? why[..200] : why)}" : ""), terminal);
             return t.PaidAmount;
@@ -896,7 +895,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             var why = Js.Or(reason);
             Exec("UPDATE tickets SET status = 'void', voided_at = ?, void_reason = ? WHERE serial = ?",
                 Js.Now(), why.Length > 200 ? why[..200] : why, t.Serial);
-            Audit("void", $"Ticket {t.Code} ({ToteCore.Money(t.Amount)})" + (Js.Truthy(reason) ? $": {Js.S(reason)}" : ""), terminal);
+            Audit("void", $"Ticket {t.Code} ({ToteCore.Money(t.Amount)})" + (Js.Truthy(reason) ? $": {Js.ToText(reason)}" : ""), terminal);
         });
     }
 
@@ -1042,7 +1041,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                     s[key] = v;
                 }
             // Two blank PINs are allowed. Only matching PINs that are set are rejected.
-            if (Js.S(s["managerPin"]) != "" && Js.S(s["managerPin"]) == Js.S(s["sellerPin"]))
+            if (Js.ToText(s["managerPin"]) != "" && Js.ToText(s["managerPin"]) == Js.ToText(s["sellerPin"]))
                 throw new UserError("The manager and seller PINs must be different.", 400);
             SetSetting("security", s);
             Audit("security", "Staff PINs updated", terminal);
@@ -1183,7 +1182,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var r = races[i] as JsonObject ?? new JsonObject();
                 var number = i + 1;
                 var rp = Js.Num(r["price"]);
-                var status = Js.S(r["status"]);
+                var status = Js.ToText(r["status"]);
                 var ixs = r["runners"] as JsonArray ?? new JsonArray();
                 var runners = ixs.Select((xn, k) =>
                 {
@@ -1192,7 +1191,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                     // A runner number that is missing or zero takes its position, so the first
                     // missing number becomes 1.
                     if (no == 0 || double.IsNaN(no)) no = k + 1;
-                    return new Runner { No = (int)no, Name = Js.Or(x["name"]), Owner = Js.Or(x["owner"]), Odds = Js.IsNull(x["odds"]) ? "" : Js.S(x["odds"]), OwnerPaid = Js.IsTrue(x["ownerPaid"]) };
+                    return new Runner { No = (int)no, Name = Js.Or(x["name"]), Owner = Js.Or(x["owner"]), Odds = Js.IsNull(x["odds"]) ? "" : Js.ToText(x["odds"]), OwnerPaid = Js.IsTrue(x["ownerPaid"]) };
                 }).ToList();
                 var placings = r["placings"] is JsonArray parr
                     ? parr.Select(p => p is JsonArray pa ? pa.Select(x => (int)Js.Num(x)).ToList() : new List<int> { (int)Js.Num(p!) }).ToList()
@@ -1200,7 +1199,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var cpct = RacePct(r["charityPct"]);
                 InsertRace(new Race
                 {
-                    Id = Js.Truthy(r["id"]) ? Js.S(r["id"]) : ToteCore.Uid(), Number = number,
+                    Id = Js.Truthy(r["id"]) ? Js.ToText(r["id"]) : ToteCore.Uid(), Number = number,
                     Name = Js.Or(r["name"]), Price = rp > 0 ? rp : (double)price,
                     Status = new[] { "upcoming", "open", "closed", "resulted" }.Contains(status) && Js.IsString(r["status"]) ? status : "upcoming",
                     Winners = NumList(r["winners"]), Placings = placings, Abandoned = Js.Truthy(r["abandoned"]),
@@ -1220,17 +1219,17 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var bet = Js.IsString(r["bet"]) && ToteCore.Bets.Contains((string)r["bet"]!) ? (string)r["bet"]! : "win";
                 Exec(@"INSERT INTO tickets (serial, code, check_code, race_id, horse, units, price, amount, sold_at, txn, terminal, status, voided_at, void_reason, paid_at, paid_amount, reprints, bet, sel, pay_method, paid_by, odds)
                        VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
-                    serial, Js.Truthy(r["code"]) ? Js.S(r["code"]) : ToteCore.CodeFor(serial),
-                    Js.Truthy(r["check"]) ? Js.S(r["check"]) : "XX", Js.S(r["raceId"]), (long)Js.Num(r["horse"]), (long)Js.Num(r["units"]),
+                    serial, Js.Truthy(r["code"]) ? Js.ToText(r["code"]) : ToteCore.CodeFor(serial),
+                    Js.Truthy(r["check"]) ? Js.ToText(r["check"]) : "XX", Js.ToText(r["raceId"]), (long)Js.Num(r["horse"]), (long)Js.Num(r["units"]),
                     Js.Num(r["price"]), Js.Num(r["amount"]), Js.Truthy(r["soldAt"]) ? (long)Js.Num(r["soldAt"]) : Js.Now(),
-                    Js.Truthy(r["txn"]) ? Js.S(r["txn"]) : null, Js.Truthy(r["terminal"]) ? Js.S(r["terminal"]) : null,
+                    Js.Truthy(r["txn"]) ? Js.ToText(r["txn"]) : null, Js.Truthy(r["terminal"]) ? Js.ToText(r["terminal"]) : null,
                     Js.StrictEquals(r["status"], "void") ? "void" : "valid",
-                    Js.Truthy(r["voidedAt"]) ? (long)Js.Num(r["voidedAt"]) : null, Js.Truthy(r["voidReason"]) ? Js.S(r["voidReason"]) : null,
+                    Js.Truthy(r["voidedAt"]) ? (long)Js.Num(r["voidedAt"]) : null, Js.Truthy(r["voidReason"]) ? Js.ToText(r["voidReason"]) : null,
                     Js.Truthy(r["paidAt"]) ? (long)Js.Num(r["paidAt"]) : null, Js.Truthy(r["paidAmount"]) ? Js.Num(r["paidAmount"]) : 0,
                     Js.Truthy(r["reprints"]) ? (long)Js.Num(r["reprints"]) : 0, bet,
                     Js.Truthy(r["sel"]) ? Json.Str(r["sel"]) : null,
-                    Js.StrictEquals(r["payMethod"], "card") ? "card" : "cash", Js.Truthy(r["paidBy"]) ? Js.S(r["paidBy"]) : null,
-                    Js.Truthy(r["odds"]) ? Js.S(r["odds"]) : null);
+                    Js.StrictEquals(r["payMethod"], "card") ? "card" : "cash", Js.Truthy(r["paidBy"]) ? Js.ToText(r["paidBy"]) : null,
+                    Js.Truthy(r["odds"]) ? Js.ToText(r["odds"]) : null);
             }
             SetSetting("featuredRaceId", Js.Truthy(data["featuredRaceId"]) ? data["featuredRaceId"]!.DeepClone() : null);
             FixFeatured();
