@@ -22,6 +22,7 @@ public partial class App : Application
     static Mutex single = null!;
     static EventWaitHandle activate = null!;
     static readonly Dictionary<string, WebWindow> windows = [];
+    static int port;
 
     public static ToteServer? Server { get; private set; }
     public static CoreWebView2Environment? WebEnv { get; private set; }
@@ -84,10 +85,9 @@ public partial class App : Application
             // Command-line switches override the saved settings for this run only. For example
             // "--port 8080" sets Port to 8080, while "--port" with no number or a non-numeric
             // value is ignored.
-            if (e.Args.Contains("--local")) Settings.Lan = false;
+            var lan = Settings.Lan && !e.Args.Contains("--local");
             var portArg = Array.IndexOf(e.Args, "--port");
-            if (portArg >= 0 && portArg + 1 < e.Args.Length && int.TryParse(e.Args[portArg + 1], out var cliPort))
-                Settings.Port = cliPort;
+            port = portArg >= 0 && portArg + 1 < e.Args.Length && int.TryParse(e.Args[portArg + 1], out var cliPort) ? cliPort : Settings.Port;
 
             splash.Step("Checking the display engine…", 0.12);
             string? runtime;
@@ -110,7 +110,7 @@ public partial class App : Application
             splash.Step("Opening the tote database…", 0.45);
             // The server is started before the WebView2 environment, so the first navigation finds
             // it listening.
-            Server = await StartServer(Settings.Lan);
+            Server = await StartServer(lan);
 
             splash.Step("Preparing the screens…", 0.7);
             var browserArgs = "--kiosk-printing --autoplay-policy=no-user-gesture-required --disable-features=Translate";
@@ -131,7 +131,7 @@ public partial class App : Application
 
             splash.Step("Ready", 1.0);
             await Task.Delay(220);
-            main.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(260)));
+            main.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(260)));
             splash.FadeAndClose();
             main.Activate();
 
@@ -164,7 +164,7 @@ public partial class App : Application
             PublicDir = Paths.PublicDir,
             DataDir = Paths.DataDir,
             MediaDir = Paths.MediaDir,
-            Port = Settings.Port,
+            Port = port,
             Lan = lan,
             Version = Version,
         });
