@@ -262,7 +262,7 @@ public sealed class ToteServer
         var sec = Store.Security();
         return new JsonObject
         {
-            ["version"] = opt.Version, ["role"] = role, ["lan"] = opt.Lan, ["httpsOn"] = HttpsOn,
+            ["version"] = opt.Version, ["role"] = role, ["lan"] = opt.Lan, ["httpsOn"] = HttpsOn, ["now"] = Js.Now(),
             ["event"] = st.Event.DeepClone(), ["printer"] = st.Printer.DeepClone(), ["media"] = st.Media.DeepClone(),
             ["featuredRaceId"] = st.FeaturedRaceId,
             ["security"] = new JsonObject { ["managerSet"] = Js.ToText(sec["managerPin"]) != "", ["sellerSet"] = Js.ToText(sec["sellerPin"]) != "" },
