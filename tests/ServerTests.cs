@@ -181,6 +181,15 @@ public sealed class ServerTests
         Assert.Equal(9.0, (double)(await h.Get("api/media"))["status"]!["duration"]!);
         Assert.Equal("paused", (await h.Ok("api/media/control", new { cmd = "pause" }))["state"]!.ToString());
         Assert.Equal("idle", (await h.Ok("api/media/stop"))["state"]!.ToString());
+
+        // auto-play: a result starts the race's own video after the media setting's delay
+        var races = (JsonArray)(await h.Get("api/state"))["races"]!.DeepClone();
+        races[0]!["video"] = "race 1.mp4";
+        await h.Ok("api/config", new { races, media = new { autoPlayDelay = 0 } });
+        await h.Ok($"api/races/{races[0]!["id"]}/close");
+        await h.Ok($"api/races/{races[0]!["id"]}/result", new { placings = new[] { new[] { 1 } } });
+        for (var i = 0; i < 20 && (await h.Get("api/media"))["status"]!["state"]!.ToString() != "playing"; i++) await Task.Delay(100);
+        Assert.Equal(races[0]!["id"]!.ToString(), (await h.Get("api/media"))["status"]!["raceId"]!.ToString());
     }
 
     [Fact]

@@ -212,7 +212,7 @@ function renderRaces() {
   $('#races').innerHTML = S.races.map(r => {
     const fixed = r.mode === 'fixed';
     const featured = S.featuredRaceId === r.id;
-    const runners = r.runners.map(x => `<tr><td>${x.no}</td><td>${esc(x.name)}</td><td class="muted">${esc(x.owner)}</td><td class="n">${x.units || 0}</td>
+    const runners = r.runners.map(x => `<tr><td>${x.no}</td><td>${esc(x.name || 'Horse ' + x.no)}</td><td class="muted">${esc(x.owner)}</td><td class="n">${x.units || 0}</td>
       <td class="n">${esc(fixed ? x.price : r.status === 'resulted' ? '' : x.live)}</td>${fixed ? `<td class="n">${money(x.liability)}</td>` : ''}</tr>`).join('');
     const btn = (action, text, cls) => `<button class="${cls || ''}" onclick="act(() => raceAction('${r.id}', '${action}'))">${text}</button>`;
     return `<div class="card">
