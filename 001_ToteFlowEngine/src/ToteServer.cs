@@ -133,12 +133,12 @@ public sealed class ToteServer
     {
         try
         {
-            if (!Store.State().EvBool("autoClose")) return;
             var due = Store.DueCountdowns();
+            if (due.Count == 0 || !Js.Truthy(Store.EventSettings()["autoClose"])) return;
             foreach (var id in due)
                 try { Store.RaceAction(id, "close", new JsonObject(), "countdown"); }
                 catch (UserError) { }
-            if (due.Count > 0) Changed();
+            Changed();
         }
         catch (Exception e) { Log?.Invoke("Countdown: " + e.Message); }
     }
@@ -149,8 +149,7 @@ public sealed class ToteServer
     private ToteState State()
     {
         var st = Store.State();
-        var lan = LanAddresses().FirstOrDefault();
-        st.CheckBase = opt.Lan && lan != null && st.EvBool("qrOnTickets") ? $"http://{lan}:{Port}/live" : "";
+        st.CheckBase = opt.Lan && st.EvBool("qrOnTickets") && LanAddresses().FirstOrDefault() is { } lan ? $"http://{lan}:{Port}/live" : "";
         return st;
     }
 
@@ -179,10 +178,12 @@ public sealed class ToteServer
         o["canSell"] = ToteCore.CanSell(r);
         o["carryIn"] = c.CarryIn;
         if (showPool) o["pool"] = c.Pool;
-        foreach (var x in (JsonArray)o["runners"]!)
+        var runners = (JsonArray)o["runners"]!;
+        for (var i = 0; i < r.Runners.Count; i++)
         {
-            var k = Js.ToText(x!["no"]);
-            if (r.Mode == "fixed") x["price"] = ToteCore.FormatFixed(r.Runners.First(y => y.No.ToString() == k).Odds, r.Price, display);
+            var x = runners[i]!;
+            var k = r.Runners[i].No.ToString();
+            if (r.Mode == "fixed") x["price"] = ToteCore.FormatFixed(r.Runners[i].Odds, r.Price, display);
             else if (showOdds && r.Status != "resulted") x["live"] = Div(c.Projected.GetValueOrDefault(k));
             if (showPool) x["units"] = c.UnitsByHorse.GetValueOrDefault(k);
             if (staff && r.Mode == "fixed") x["liability"] = c.Liability.GetValueOrDefault(k);
@@ -358,7 +359,7 @@ public sealed class ToteServer
                 var body = text.Trim() == "" ? new JsonObject() : JsonNode.Parse(text) as JsonObject ?? new JsonObject();
                 var terminal = Uri.UnescapeDataString(ctx.Request.Headers["X-Terminal"].ToString()).Trim();
                 result = await fn(ctx, body, terminal.Length > 40 ? terminal[..40] : terminal);
-                if (method == "POST") Changed();
+                if (method == "POST" && need != "public") Changed();   // a sign-in or a TV progress report changes nothing on screen
             }
             catch (UserError e) { ctx.Response.StatusCode = e.Status; result = new JsonObject { ["error"] = e.Message, ["login"] = e.Status == 401 }; }
             catch (System.Text.Json.JsonException) { ctx.Response.StatusCode = 400; result = new JsonObject { ["error"] = "That request is not valid JSON." }; }
@@ -387,7 +388,7 @@ public sealed class ToteServer
         }
         a.MapGet("/media/{**file}", (HttpContext ctx, string file) =>
         {
-            var full = MediaController.ResolveFile(media.Folder(Store.State().Media), file);
+            var full = MediaController.ResolveFile(media.Folder(Store.GetSetting("media") as JsonObject ?? new JsonObject()), file);
             if (full == null) { ctx.Response.StatusCode = 404; return Task.CompletedTask; }
             return MediaController.Stream(ctx, full);
         });
