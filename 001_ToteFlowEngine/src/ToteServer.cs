@@ -145,8 +145,8 @@ public sealed class ToteServer
 
     // ---------- state for the screens ----------
 
-    /// <summary>The saved state, with the guest-check address printed tickets carry in phones mode.</summary>
-    private ToteState State()
+    /// <summary>The saved state for a print job, with the guest-check address printed tickets carry in phones mode.</summary>
+    private ToteState PrintState()
     {
         var st = Store.State();
         st.CheckBase = opt.Lan && st.EvBool("qrOnTickets") && LanAddresses().FirstOrDefault() is { } lan ? $"http://{lan}:{Port}/live" : "";
@@ -259,7 +259,7 @@ public sealed class ToteServer
 
     private JsonObject StaffView(string role)
     {
-        var st = State();
+        var st = Store.State();
         var sec = Store.Security();
         return new JsonObject
         {
@@ -278,7 +278,7 @@ public sealed class ToteServer
 
     private JsonObject PublicView()
     {
-        var st = State();
+        var st = Store.State();
         var ev = new JsonObject();
         foreach (var k in new[] { "name", "venue", "date", "charityName", "ticker", "tvUpcomingText", "tvOpenText", "tvClosedText",
                                    "tvResultText", "tvShowOwners", "tvShowJackpot", "showLivePool", "showLiveOdds", "payoutDisplay" })
@@ -293,7 +293,7 @@ public sealed class ToteServer
     /// <summary>The guest ticket check: the code and its two check letters, as printed and in the QR.</summary>
     private JsonObject Check(string? code, string? check)
     {
-        var st = State();
+        var st = Store.State();
         var t = Store.Ticket(code ?? "");
         if (t == null || !string.Equals(t.Check, (check ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
             throw new UserError("No ticket has that code and check letters. Check both against the ticket.", 404);
@@ -406,7 +406,7 @@ public sealed class ToteServer
         Api("POST", "/api/sales/{txn}/void", "sell", (ctx, _, t) => Done(Store.VoidTransaction((string)ctx.Request.RouteValues["txn"]!, t)));
         Api("GET", "/api/tickets/{serial}", "sell", (ctx, _, _) =>
         {
-            var st = State();
+            var st = Store.State();
             var t = Store.Ticket((string)ctx.Request.RouteValues["serial"]!) ?? throw new UserError("Ticket not found.", 404);
             var check = ctx.Request.Query["c"].ToString();
             if (check != "" && !string.Equals(check, t.Check, StringComparison.OrdinalIgnoreCase))
@@ -469,7 +469,7 @@ public sealed class ToteServer
             else throw new UserError("Unknown media command.", 404);
             return media.StatusSnapshot();
         });
-        Api("POST", "/api/cashup", "manage", (_, body, _) => { Store.SaveCashup(body); return Done(CashupRows(State())); });
+        Api("POST", "/api/cashup", "manage", (_, body, _) => { Store.SaveCashup(body); return Done(CashupRows(Store.State())); });
         Api("POST", "/api/security", "manage", (_, body, t) => { Store.SaveSecurity(body, t); return Done(); });
 
         // admin
@@ -521,7 +521,7 @@ public sealed class ToteServer
     {
         var requestId = Js.IsString(body["requestId"]) ? (string)body["requestId"]! : null;
         var tickets = Store.IssueTickets(body["lines"], terminal, body["payMethod"], requestId, out var replayed);
-        var st = State();
+        var st = PrintState();
         var res = new JsonObject
         {
             ["txn"] = tickets[0].Txn, ["replayed"] = replayed, ["total"] = ToteCore.Round2(tickets.Sum(t => t.Amount)),
@@ -546,7 +546,7 @@ public sealed class ToteServer
             case "void": Store.VoidTicket(serial, body["reason"], terminal); return null;
             case "reprint":
                 var t = Store.MarkReprint(serial, terminal);
-                var st = State();
+                var st = PrintState();
                 var browser = st.Printer["mode"]?.ToString() == "browser";
                 if (!browser) await printer.Tickets(st, new List<Ticket> { t }, reprint: true);
                 return new JsonObject { ["ticket"] = TicketView(t, st), ["browserPrint"] = browser };
@@ -556,7 +556,7 @@ public sealed class ToteServer
 
     private async Task<object?> Print(HttpContext ctx, JsonObject body, string terminal)
     {
-        var st = State();
+        var st = PrintState();
         switch ((string)ctx.Request.RouteValues["job"]!)
         {
             case "test": await printer.Test(st); break;

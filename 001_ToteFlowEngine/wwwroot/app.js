@@ -257,7 +257,7 @@ async function result(id) {
 function tick() {
   document.querySelectorAll('[data-closes]').forEach(el => {
     const left = Math.max(0, Number(el.dataset.closes) - (Date.now() + clockOffset));
-    el.textContent = `closes in ${Math.floor(left / 60000)}:${String(Math.floor(left / 1000) % 60).padStart(2, '0')}`;
+    el.textContent = 'closes in ' + Tote.clock(left);
   });
 }
 setInterval(tick, 1000);

@@ -25,6 +25,7 @@ const Tote = {
   esc(s) { return String(s ?? '').replace(/[&<>"']/g, c => ({ '&': '&amp;', '<': '&lt;', '>': '&gt;', '"': '&quot;', "'": '&#39;' }[c])); },
   money(n) { n = Number(n) || 0; return (n < 0 ? '-£' : '£') + Math.abs(n).toFixed(2); },
   horse(race, no) { const r = race.runners.find(x => x.no === no); return r && r.name ? r.name : 'Horse ' + no; },
+  clock(ms) { return `${Math.floor(ms / 60000)}:${String(Math.floor(ms / 1000) % 60).padStart(2, '0')}`; },
   ordinal(n) { return n + (n % 100 >= 11 && n % 100 <= 13 ? 'th' : ({ 1: 'st', 2: 'nd', 3: 'rd' }[n % 10] || 'th')); },
   statusText(race) { return race.abandoned ? 'Abandoned' : { upcoming: 'On sale soon', open: 'Tote open', closed: 'Tote closed', resulted: 'Result' }[race.status] || race.status; },
 };
