@@ -3,6 +3,7 @@
  * The printers are the names in TOTEFLOW_PRINTERS, separated by ';'
  * (default "Receipt Printer;Office LaserJet"); each RAW job is written to a new file in the folder
  * TOTEFLOW_SPOOL_DIR (default /tmp/toteflow-spool). */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -52,7 +53,7 @@ int OpenPrinter(const uint16_t *name, intptr_t *h, intptr_t defaults)
 {
     (void)defaults;
     *h = 0;
-    if (!name || !each_printer(matches, (void *)name)) return 0;
+    if (!name || !each_printer(matches, (void *)name)) { errno = 1801; return 0; }   /* ERROR_INVALID_PRINTER_NAME */
     *h = (intptr_t)calloc(1, sizeof(HANDLE_));
     return 1;
 }

@@ -24,14 +24,14 @@ public sealed class ServerHarness : IAsyncDisposable
         return p;
     }
 
-    public static async Task<ServerHarness> Start(bool trustLocal = true, bool lan = false)
+    public static async Task<ServerHarness> Start(bool trustLocal = true, bool lan = false, int port = 0)
     {
         var h = new ServerHarness();
         h.Server = new ToteServer(new ToteServerOptions
         {
             PublicDir = Path.Combine(AppContext.BaseDirectory, "wwwroot"),
             DataDir = Path.Combine(h.Dir, "data"), MediaDir = Path.Combine(h.Dir, "media"),
-            Port = FreePort(), Lan = lan, TrustLocal = trustLocal, Version = "test",
+            Port = port > 0 ? port : FreePort(), Lan = lan, TrustLocal = trustLocal, Version = "test",
         });
         h.Server.Log += h.Log.Add;
         await h.Server.StartAsync();

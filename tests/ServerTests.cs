@@ -23,6 +23,18 @@ public sealed class ServerTests
         Assert.True(lan.Server.HttpsOn);
         var res = await lan.Http.GetAsync($"https://127.0.0.1:{lan.Server.HttpsPort}/api/public");
         Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+
+        // the port above taken: phones mode still comes up, on HTTP only
+        var taken = new TcpListener(IPAddress.Any, 0);
+        taken.Start();
+        try
+        {
+            await using var plain = await ServerHarness.Start(lan: true, port: ((IPEndPoint)taken.LocalEndpoint).Port - 1);
+            Assert.False(plain.Server.HttpsOn);
+            Assert.Contains(plain.Log, l => l.StartsWith("HTTPS is off: "));
+            Assert.Equal(HttpStatusCode.OK, (await plain.Http.GetAsync("api/public")).StatusCode);
+        }
+        finally { taken.Stop(); }
     }
 
     [Fact]
@@ -190,6 +202,30 @@ public sealed class ServerTests
         await h.Ok($"api/races/{races[0]!["id"]}/result", new { placings = new[] { new[] { 1 } } });
         for (var i = 0; i < 20 && (await h.Get("api/media"))["status"]!["state"]!.ToString() != "playing"; i++) await Task.Delay(100);
         Assert.Equal(races[0]!["id"]!.ToString(), (await h.Get("api/media"))["status"]!["raceId"]!.ToString());
+    }
+
+    [Fact]
+    public async Task Vlc_pauses_once_and_a_restart_plays_from_the_start()
+    {
+        await using var h = await ServerHarness.Start();
+        Directory.CreateDirectory(Path.Combine(h.Dir, "media"));
+        await File.WriteAllTextAsync(Path.Combine(h.Dir, "media", "race 1.mkv"), "x");
+        var vlc = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/vlc"));
+        await h.Ok("api/config", new { media = new { player = "vlc", vlcPath = vlc } });
+        await h.Ok("api/media/play", new { file = "race 1.mkv" });
+        async Task<JsonNode> Status() => (await h.Get("api/media"))["status"]!;
+        for (var i = 0; i < 50 && (double)(await Status())["duration"]! == 0; i++) await Task.Delay(100);
+
+        await h.Ok("api/media/control", new { cmd = "pause" });
+        Assert.Equal("paused", (await h.Ok("api/media/control", new { cmd = "pause" }))["state"]!.ToString());
+        await Task.Delay(1500);
+        var time = (double)(await Status())["time"]!;
+        await Task.Delay(2000);
+        Assert.Equal(time, (double)(await Status())["time"]!);
+
+        Assert.Equal("playing", (await h.Ok("api/media/control", new { cmd = "restart" }))["state"]!.ToString());
+        await Task.Delay(2500);
+        Assert.InRange((double)(await Status())["time"]!, 1, 4);
     }
 
     [Fact]

@@ -202,6 +202,8 @@ public sealed class MediaController
             { string? rid; lock (gate) rid = Js.IsNull(Status["raceId"]) ? null : Js.ToText(Status["raceId"], ""); await Play(cfg, S("file"), rid); return; }
             throw new Exception("Nothing is playing.");
         }
+        // VLC's rc "pause" toggles, so a second Pause would play on.
+        if (cmd == "pause" && state == "paused") return;
 
         var v = value is null ? double.NaN : Js.Num(value);
         if (S("player") == "display")
@@ -227,6 +229,7 @@ public sealed class MediaController
             _ => null
         } ?? throw new Exception("Unknown command");
         await Rc(rc);
+        if (cmd == "restart") await Rc("play");   // seek alone leaves a paused VLC paused
         if (cmd == "pause") SetStatus(new JsonObject { ["state"] = "paused" });
         if (cmd is "resume" or "restart") SetStatus(new JsonObject { ["state"] = "playing" });
         if (cmd == "volume") SetStatus(new JsonObject { ["volume"] = v });

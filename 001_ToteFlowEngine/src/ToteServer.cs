@@ -72,18 +72,26 @@ public sealed class ToteServer
             try { cert = CertMaker.LoadOrCreate(dataDir, LanAddresses()); }
             catch (Exception e) { Log?.Invoke("HTTPS is off: " + e.Message); }
         }
-        var b = WebApplication.CreateSlimBuilder();
-        b.Logging.ClearProviders();
-        b.WebHost.ConfigureKestrel(k =>
+        // A taken HTTPS port leaves phones mode on plain HTTP, as a certificate that cannot be made does.
+        for (var https = cert != null; ; https = false)
         {
-            if (!opt.Lan) { k.Listen(IPAddress.Loopback, Port); return; }
-            k.ListenAnyIP(Port);
-            if (cert != null) k.ListenAnyIP(HttpsPort, l => l.UseHttps(cert));
-        });
-        app = b.Build();
-        Routes(app);
-        await app.StartAsync();
-        HttpsOn = cert != null;
+            var b = WebApplication.CreateSlimBuilder();
+            b.Logging.ClearProviders();
+            b.WebHost.ConfigureKestrel(k =>
+            {
+                if (!opt.Lan) { k.Listen(IPAddress.Loopback, Port); return; }
+                k.ListenAnyIP(Port);
+                if (https) k.ListenAnyIP(HttpsPort, l => l.UseHttps(cert!));
+            });
+            app = b.Build();
+            Routes(app);
+            try { await app.StartAsync(); HttpsOn = https; break; }
+            catch (IOException e) when (https)
+            {
+                Log?.Invoke("HTTPS is off: " + e.Message);
+                await app.DisposeAsync();
+            }
+        }
         countdowns = new System.Threading.Timer(_ => CloseDueRaces(), null, 1000, 1000);
         Log?.Invoke($"Tote server on {LocalUrl}" + (opt.Lan ? $" and every network on port {Port}" + (HttpsOn ? $", HTTPS on {HttpsPort}" : "") : ""));
     }
