@@ -105,6 +105,7 @@ public sealed class Updater
         if (Release == null) return;
         settings.UpdateSkippedStamp = Release.Stamp;
         settings.Save();
+        Set(UpdatePhase.Idle, "");
     }
 
     public void Snooze(TimeSpan forHowLong)

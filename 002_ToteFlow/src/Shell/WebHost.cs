@@ -29,8 +29,7 @@ public static class WebHost
                 using var doc = JsonDocument.Parse(e.WebMessageAsJson);
                 var msg = doc.RootElement;
                 var type = msg.TryGetProperty("type", out var t) ? t.GetString() : null;
-                if (type == "open" && msg.TryGetProperty("path", out var p)) App.OpenWebWindow(p.GetString());
-                else if (type == "updates" && App.Updater != null) UpdateWindow.Open(App.Updater);
+                if (type == "updates" && App.Updater != null) UpdateWindow.Open(App.Updater);
             }
             catch (Exception ex) { Log.Write($"Page message from {owner.Title}: {ex.Message}"); }
         };
