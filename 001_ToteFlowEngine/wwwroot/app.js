@@ -90,11 +90,15 @@ async function load() {
 let reloadTimer = 0;
 function reloadSoon() { clearTimeout(reloadTimer); reloadTimer = setTimeout(load, 150); }
 
-/** The screens that follow every change; one being typed in is left alone until the typing is done. */
+/** The screens that follow every change; one being typed in is left alone until the typing is done,
+ *  and a box typed in but not yet saved keeps what was typed. */
 function renderLive() {
+  const key = i => i.id || JSON.stringify(i.dataset);
   for (const [id, fn] of [['sell', renderSell], ['races', renderRaces], ['pay', renderPay], ['money', renderMoney]]) {
     if (document.activeElement && document.activeElement.closest('#' + id) && document.activeElement.tagName === 'INPUT') continue;
+    const typed = new Map([...document.querySelectorAll(`#${id} input`)].filter(i => i.value !== i.defaultValue).map(i => [key(i), i.value]));
     fn();
+    document.querySelectorAll(`#${id} input`).forEach(i => { if (typed.has(key(i))) i.value = typed.get(key(i)); });
   }
 }
 
@@ -192,13 +196,18 @@ async function cancelSale() {
 /** Browser printer mode: the page prints the tickets itself (the shell prints without asking, --kiosk-printing). */
 function printTickets(tickets, reprint) {
   const ev = S.event;
-  $('#print').innerHTML = tickets.map(t => `<div class="ticket">
+  printOnly(tickets.map(t => `<div class="ticket">
     ${reprint ? '<b>*** REPRINT ***</b><br>' : ''}<b>${esc(String(ev.name).toUpperCase())}</b><br>${esc([ev.venue, ev.date].filter(Boolean).join(' - '))}<hr>
     <b style="font-size:20px">RACE ${t.raceNumber}</b><br>${esc(t.raceName || '')}<br>
     <b>*** ${esc(t.bet.toUpperCase())}${t.odds ? ' @ ' + esc(t.odds) : ''} ***</b><br><b style="font-size:18px">${esc(t.selection)}</b><br>
     ${t.units} x ${money(t.price)} = ${money(t.amount)}<br><br>
     <b style="font-size:20px">TICKET ${esc(t.code)} &nbsp; CHECK ${esc(t.check)}</b><br>${new Date(t.soldAt).toLocaleString()}<hr>
-    ${esc(ev.ticketFooter || '')}${ev.charityName ? '<br>Supporting ' + esc(ev.charityName) : ''}</div>`).join('');
+    ${esc(ev.ticketFooter || '')}${ev.charityName ? '<br>Supporting ' + esc(ev.charityName) : ''}</div>`).join(''));
+}
+
+/** Prints only what is given, in place of the page. */
+function printOnly(html) {
+  $('#print').innerHTML = html;
   document.body.classList.add('print-tickets');
   window.print();
   document.body.classList.remove('print-tickets');
@@ -215,7 +224,7 @@ function renderRaces() {
     const runners = r.runners.map(x => `<tr><td>${x.no}</td><td>${esc(x.name || 'Horse ' + x.no)}</td><td class="muted">${esc(x.owner)}</td><td class="n">${x.units || 0}</td>
       <td class="n">${esc(fixed ? x.price : r.status === 'resulted' ? '' : x.live)}</td>${fixed ? `<td class="n">${money(x.liability)}</td>` : ''}</tr>`).join('');
     const btn = (action, text, cls) => `<button class="${cls || ''}" onclick="act(() => raceAction('${r.id}', '${action}'))">${text}</button>`;
-    return `<div class="card">
+    return `<div class="card" data-race="${r.id}">
       <h2>${esc(r.label)} <span class="pill ${r.status}">${Tote.statusText(r)}</span> ${featured ? '<span class="pill">on the TV</span>' : ''}
         ${r.closesAt && r.canSell ? `<span class="warn" data-closes="${r.closesAt}"></span>` : ''}</h2>
       <p>${fixed ? 'Fixed odds' : 'Tote'} · ${money(r.price)} a unit · pool <b>${money(r.pool)}</b> (${r.tickets} tickets, ${r.units} units)
@@ -335,7 +344,14 @@ async function scanWithCamera() {
 
 async function printJob(job, body) {
   if (S.printer.mode === 'browser') {
-    // Browser printer mode: the page prints the figures shown on the Money screen.
+    // Browser printer mode: a race summary prints that race's card from the Races screen, without its buttons;
+    // the cash-up and end of event print the figures shown on the Money screen.
+    if (job === 'race') {
+      const card = $(`#races [data-race="${body.raceId}"]`).cloneNode(true);
+      card.querySelector('.row').remove();
+      printOnly(card.outerHTML);
+      return;
+    }
     const m = $('#money');
     m.classList.add('print-me');
     window.print();
@@ -367,7 +383,7 @@ function renderMoney() {
   <div class="card"><h3>Cash-up by till</h3>
     <table><tr><th>Till</th><th class="n">Float</th><th class="n">Cash sales</th><th class="n">Card sales</th><th class="n">Winnings paid</th><th class="n">Expected in drawer</th><th class="n">Counted</th><th class="n">Over / short</th></tr>
     ${tills.map(r => `<tr><td>${esc(r.terminal)}</td><td class="n"><input type="number" step="0.01" min="0" data-float="${esc(r.terminal)}" value="${r.float || ''}"></td>
-      <td class="n">${money(r.cashSales)}</td><td class="n">${money(r.cardSales)}</td><td class="n">-${money(r.paid)}</td><td class="n"><b>${money(r.expected)}</b></td>
+      <td class="n">${money(r.cashSales)}</td><td class="n">${money(r.cardSales)}</td><td class="n">${money(-r.paid)}</td><td class="n"><b>${money(r.expected)}</b></td>
       <td class="n"><input type="number" step="0.01" min="0" data-counted="${esc(r.terminal)}" value="${r.counted ?? ''}"></td>
       <td class="n ${r.variance < 0 ? 'bad' : 'good'}">${r.variance === undefined ? '' : money(r.variance)}</td></tr>`).join('')}</table>
     <button class="primary" onclick="act(saveCashup)">Save the cash-up</button></div>
@@ -513,6 +529,7 @@ async function savePins(clear) {
 
 async function renderPrinter() {
   const p = S.printer;
+  const browser = p.mode === 'browser';   // the test prints are receipt-printer jobs
   let list = { printers: [] };
   try { list = await Tote.api('/api/printers'); } catch { }
   $('#printer').innerHTML = `<div class="card"><h2>Printer</h2>
@@ -526,9 +543,9 @@ async function renderPrinter() {
       ${list.printers.map(x => `<option ${x.name === p.windowsPrinter ? 'selected' : ''} data-ordinary="${x.ordinary}">${esc(x.name)}</option>`).join('')}</select></label>
     <span id="printerWarning" class="warn"></span> ${list.error ? `<p class="muted">${esc(list.error)}</p>` : ''}
     <div class="row"><button class="primary" onclick="act(savePrinter)">Save</button>
-      <button onclick="act(() => printJob('test'))">Test ticket</button><button onclick="act(() => printJob('barcode'))">Barcode test</button>
-      <button onclick="act(() => printJob('discovery'))">Discovery</button></div>
-    <p class="muted">Save before testing. Discovery prints each barcode format once: pick the profile whose barcode scans.</p></div>`;
+      ${browser ? '' : `<button onclick="act(() => printJob('test'))">Test ticket</button><button onclick="act(() => printJob('barcode'))">Barcode test</button>
+      <button onclick="act(() => printJob('discovery'))">Discovery</button>`}</div>
+    ${browser ? '' : '<p class="muted">Save before testing. Discovery prints each barcode format once: pick the profile whose barcode scans.</p>'}</div>`;
   printerWarning();
 }
 
@@ -544,6 +561,7 @@ async function savePrinter() {
   await call('/api/config', { printer: p });
   toast('Printer saved.');
   await load();
+  renderPrinter();
 }
 
 // ---------- Race Display ----------

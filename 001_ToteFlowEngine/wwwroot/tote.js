@@ -14,11 +14,14 @@ const Tote = {
     return data;
   },
 
-  /** Follows the server's live events; "open" also fires after a reconnect, so screens reload what they show. */
+  /** Follows the server's live events; "open" also fires after a reconnect, so screens reload what they show.
+   *  A page left for another closes its stream (the browser allows six to one server) and reloads if the browser brings it back. */
   events(handlers) {
     const es = new EventSource('/api/events');
     if (handlers.open) es.onopen = handlers.open;
     for (const [name, fn] of Object.entries(handlers)) if (name !== 'open') es.addEventListener(name, e => fn(JSON.parse(e.data || '{}')));
+    addEventListener('pagehide', () => es.close());
+    addEventListener('pageshow', e => { if (e.persisted) location.reload(); });
     return es;
   },
 
