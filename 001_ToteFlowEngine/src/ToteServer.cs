@@ -86,7 +86,7 @@ public sealed class ToteServer
             app = b.Build();
             Routes(app);
             try { await app.StartAsync(); HttpsOn = https; break; }
-            catch (IOException e) when (https)
+            catch (IOException e) when (https && e.Message.Contains($":{HttpsPort}"))
             {
                 Log?.Invoke("HTTPS is off: " + e.Message);
                 await app.DisposeAsync();
