@@ -91,8 +91,15 @@ public static class Js {
     // exponent form above about 1e15.
     if (x == Math.Floor(x) && Math.Abs(x) < 1e21)
       return new BigInteger(x).ToString(Inv);
-    // shortest round-trip ("R") for fractional values; exponent form for large/tiny
-    return x.ToString("R", Inv);
+    // shortest round-trip ("R") digits for fractional values, written as JS writes them: plain
+    // from 1e-6 up to 1e21, else a lower-case exponent without padding (1e-7, 1.5e+300).
+    string r = x.ToString("R", Inv);
+    int e = r.IndexOf('E');
+    if (e < 0) return r;
+    int n = int.Parse(r[(e + 1)..], Inv);
+    if (n >= 21 || n < -6) return r[..e] + (n > 0 ? "e+" : "e-") + Math.Abs(n);
+    string d = r[..e].Replace(".", "").TrimStart('-');
+    return (x < 0 ? "-" : "") + (n < 0 ? "0." + new string('0', -n - 1) + d : d[..(n + 1)] + "." + d[(n + 1)..]);
   }
 
   /// <summary>Emulates JS Number(v) for scalar JSON values (and 0/1-element arrays); NaN otherwise.</summary>

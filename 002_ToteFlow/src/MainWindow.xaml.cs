@@ -148,14 +148,14 @@ public partial class MainWindow : Window
     public void HookUpdater(Updater u)
     {
         u.Changed += () => ShowUpdate(u);
-        // Just after an update the chip says so for 15 seconds; ShowUpdate then decides whether it
-        // stays.
+        // Just after an update the chip says so for 15 seconds; then it goes, and ShowUpdate shows
+        // it again only for an update that is waiting.
         if (u.JustUpdated)
         {
             UpdateText.Text = "Updated to " + Updater.Current;
             UpdateChip.Visibility = Visibility.Visible;
             var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-            t.Tick += (_, _) => { t.Stop(); ShowUpdate(u); };
+            t.Tick += (_, _) => { t.Stop(); UpdateChip.Visibility = Visibility.Collapsed; ShowUpdate(u); };
             t.Start();
         }
         ShowUpdate(u);
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             UpdateChip.ToolTip = u.Status;
             UpdateChip.Visibility = Visibility.Visible;
         }
-        else if (!u.JustUpdated || UpdateText.Text.StartsWith("Update") || UpdateText.Text.StartsWith("Downloading"))
+        else if (!u.JustUpdated || UpdateText.Text.StartsWith("Update ") || UpdateText.Text.StartsWith("Downloading"))
         {
             UpdateChip.Visibility = Visibility.Collapsed;
         }
