@@ -91,15 +91,15 @@ public static class Js {
     // exponent form above about 1e15.
     if (x == Math.Floor(x) && Math.Abs(x) < 1e21)
       return new BigInteger(x).ToString(Inv);
-    // shortest round-trip ("R") digits for fractional values, written as JS writes them: plain
-    // from 1e-6 up to 1e21, else a lower-case exponent without padding (1e-7, 1.5e+300).
+    // shortest round-trip ("R") digits for the rest, written as JS writes them. "R" uses an
+    // exponent only from 1e21 up (integral) and below 1e-4; JS writes 1e-5 and 1e-6 plain
+    // (0.00001) and the others with a lower-case, unpadded exponent (1e-7, 1.5e+300).
     string r = x.ToString("R", Inv);
     int e = r.IndexOf('E');
     if (e < 0) return r;
     int n = int.Parse(r[(e + 1)..], Inv);
-    if (n >= 21 || n < -6) return r[..e] + (n > 0 ? "e+" : "e-") + Math.Abs(n);
-    string d = r[..e].Replace(".", "").TrimStart('-');
-    return (x < 0 ? "-" : "") + (n < 0 ? "0." + new string('0', -n - 1) + d : d[..(n + 1)] + "." + d[(n + 1)..]);
+    if (n > 0 || n < -6) return r[..e] + (n > 0 ? "e+" : "e-") + Math.Abs(n);
+    return (x < 0 ? "-0." : "0.") + new string('0', -n - 1) + r[..e].Replace(".", "").TrimStart('-');
   }
 
   /// <summary>Emulates JS Number(v) for scalar JSON values (and 0/1-element arrays); NaN otherwise.</summary>
