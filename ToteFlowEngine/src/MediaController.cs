@@ -44,7 +44,7 @@ public sealed class MediaController
         broadcast("mediaStatus", snapshot);
     }
 
-    private string S(string k) { lock (gate) return Js.ToText(Status[k], ""); }
+    private string StatusText(string k) { lock (gate) return Js.ToText(Status[k], ""); }
 
     // ---- library ------------------------------------------------------
 
@@ -110,7 +110,7 @@ public sealed class MediaController
             // End is taken from the header only when both numbers are given; "bytes=100-" runs to
             // the last byte.
             end = m.Groups[1].Value != "" && m.Groups[2].Value != "" ? long.Parse(m.Groups[2].Value) : size - 1;
-            if (start < 0 || start >= size || end < start) { res.StatusCode = 0x1A0; res.Headers.ContentRange = "bytes */" + size; return; }
+            if (start < 0 || start >= size || end < start) { res.StatusCode = 416; res.Headers.ContentRange = "bytes */" + size; return; }
             // A client may ask past the end; clamp so a 1000-byte file asked for 0-5000 answers
             // "bytes 0-999/1000".
             end = Math.Min(end, size - 1);
@@ -183,7 +183,7 @@ public sealed class MediaController
                 noTvTimer = new System.Threading.Timer(_ =>
                 {
                     // Skip the toast if playback moved to VLC or was stopped within the 5 seconds.
-                    if (tvSeen || S("player") != "display" || S("state") == "idle") return;
+                    if (tvSeen || StatusText("player") != "display" || StatusText("state") == "idle") return;
                     broadcast("toast", new JsonObject { ["error"] = true, ["message"] =
                         "The race video isn’t showing anywhere: the TV display window isn’t open. Open it with Race Display → Open display window." });
                 }, null, 5000, Timeout.Infinite);
@@ -195,18 +195,18 @@ public sealed class MediaController
     public async Task Control(JsonObject cfg, string cmd, JsonNode? value)
     {
         if (cmd == "stop") { await Stop(); return; }
-        var state = S("state");
+        var state = StatusText("state");
         if (state is "idle" or "ended")
         {
-            if (cmd == "restart" && S("file") != "")
-            { string? rid; lock (gate) rid = Js.IsNull(Status["raceId"]) ? null : Js.ToText(Status["raceId"], ""); await Play(cfg, S("file"), rid); return; }
+            if (cmd == "restart" && StatusText("file") != "")
+            { string? rid; lock (gate) rid = Js.IsNull(Status["raceId"]) ? null : Js.ToText(Status["raceId"], ""); await Play(cfg, StatusText("file"), rid); return; }
             throw new Exception("Nothing is playing.");
         }
         // VLC's rc "pause" toggles, so a second Pause would play on.
         if (cmd == "pause" && state == "paused") return;
 
         var v = value is null ? double.NaN : Js.Num(value);
-        if (S("player") == "display")
+        if (StatusText("player") == "display")
         {
             broadcast("media", new JsonObject { ["cmd"] = cmd, ["value"] = value?.DeepClone() });
             if (cmd == "pause") SetStatus(new JsonObject { ["state"] = "paused" });
@@ -244,7 +244,7 @@ public sealed class MediaController
         if (proc is not null) try { proc.Kill(true); } catch { }
         // The display is told to stop only when something was active, so an idle stop sends
         // nothing to the TV.
-        if (S("player") == "display" && S("state") != "idle")
+        if (StatusText("player") == "display" && StatusText("state") != "idle")
             broadcast("media", new JsonObject { ["cmd"] = "stop" });
         if (!quiet) SetStatus(new JsonObject { ["state"] = "idle", ["time"] = 0 });
         return Task.CompletedTask;
@@ -255,7 +255,7 @@ public sealed class MediaController
     {
         // Late reports after a stop or a switch to VLC are dropped so they cannot revive the
         // status.
-        if (S("player") != "display" || S("state") == "idle") return;
+        if (StatusText("player") != "display" || StatusText("state") == "idle") return;
         lock (gate) tvSeen = true;
         var patch = new JsonObject { ["time"] = NumOr0(r["time"]), ["duration"] = NumOr0(r["duration"]) };
         var st = Js.ToText(r["state"], "");
