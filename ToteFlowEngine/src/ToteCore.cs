@@ -263,11 +263,11 @@ public static class ToteCore {
 
   public static List<int> PlacedHorses(Race race, JsonObject ev) {
     int need = PlaceCount(race, ev);
-    var stop = new List<int>();
+    var placed = new List<int>();
     // Whole dead-heat groups are always taken, so a tie can return more horses than the place
     // count. For example, with 2 places and a three-way tie for second, four horses are placed.
-    foreach (var group in Placings(race)) { if (stop.Count >= need) break; stop.AddRange(group); }
-    return stop;
+    foreach (var group in Placings(race)) { if (placed.Count >= need) break; placed.AddRange(group); }
+    return placed;
   }
 
   // ---------------------------------------------------------------
@@ -401,10 +401,10 @@ public static class ToteCore {
   private static RaceCalc ComputeFixed(Race race, ToteState st) {
     // Void tickets are excluded everywhere in fixed scoring.
     var all = st.Tickets.Where(t => t.RaceId == race.Id && t.Status != "void").ToList();
-    PoolCalc Pay() => new();
+    PoolCalc EmptyPool() => new();
 
     bool resulted = IsResulted(race);
-    var show = resulted ? Placings(race)[0] : new List<int>();
+    var winners = resulted ? Placings(race)[0] : new List<int>();
     var unitsOf  = new Dictionary<string, double>();
     var payoutTo = new Dictionary<string, double>();
     var locked   = new Dictionary<string, double>();
@@ -428,10 +428,10 @@ public static class ToteCore {
       payoutTo[k] = Get(payoutTo, k) + returns;
       // Each ticket is rounded to pennies before summing. This keeps the total in step with
       // TicketPayout, which rounds per ticket.
-      if (show.Contains(t.Horse)) payoutsDue += Round2(returns / show.Count);
+      if (winners.Contains(t.Horse)) payoutsDue += Round2(returns / winners.Count);
     }
     foreach (var k in payoutTo.Keys.ToList()) payoutTo[k] = Round2(payoutTo[k]);
-    foreach (var w in show)   divs[w.ToString()] = Round2(Get(locked, w.ToString()) / show.Count);
+    foreach (var w in winners) divs[w.ToString()] = Round2(Get(locked, w.ToString()) / winners.Count);
     pool       = Round2(pool);
     payoutsDue = resulted ? Round2(payoutsDue) : 0;
 
@@ -447,7 +447,7 @@ public static class ToteCore {
     };
     return new RaceCalc {
       Fixed = true, Pool = pool, Units = units, Tickets = all.Count,
-      Win = win, Place = Pay(), Forecast = Pay(),
+      Win = win, Place = EmptyPool(), Forecast = EmptyPool(),
       CarryIn = carryIn, CarryOut = carryOut,
       UnitsByHorse = unitsOf, Projected = locked, Dividends = divs,
       Net = pool,
