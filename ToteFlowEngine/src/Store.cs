@@ -143,9 +143,9 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
     /// sqlite can return whole numbers as long and decimals as double. These converters accept
     /// either, and turn a SQL NULL into null, 0 or null respectively.
     /// </summary>
-    private static long? L(object? o) => o == null ? null : Convert.ToInt64(o, CultureInfo.InvariantCulture);
-    private static double D(object? o) => o == null ? 0 : Convert.ToDouble(o, CultureInfo.InvariantCulture);
-    private static string? Sx(object? o) => o == null ? null : Convert.ToString(o, CultureInfo.InvariantCulture);
+    private static long? AsLong(object? o) => o == null ? null : Convert.ToInt64(o, CultureInfo.InvariantCulture);
+    private static double AsDouble(object? o) => o == null ? 0 : Convert.ToDouble(o, CultureInfo.InvariantCulture);
+    private static string? AsText(object? o) => o == null ? null : Convert.ToString(o, CultureInfo.InvariantCulture);
 
     /// <summary>Run a function inside one transaction; roll back and rethrow on any error.</summary>
     public T Tx<T>(Func<T> fn)
@@ -197,8 +197,8 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
         if (limit == null || double.IsNaN(n) || n < 1) n = 200;
         var cap = (long)Math.Min(n, 2000);
         return Query("SELECT id, at, terminal, action, detail FROM audit ORDER BY id DESC LIMIT ?", cap)
-            .Select(r => new JsonObject { ["id"] = L(r["id"]), ["at"] = L(r["at"]), ["terminal"] = Sx(r["terminal"]),
-                                          ["action"] = Sx(r["action"]), ["detail"] = Sx(r["detail"]) })
+            .Select(r => new JsonObject { ["id"] = AsLong(r["id"]), ["at"] = AsLong(r["at"]), ["terminal"] = AsText(r["terminal"]),
+                                          ["action"] = AsText(r["action"]), ["detail"] = AsText(r["detail"]) })
             .ToList();
     }
 
@@ -256,11 +256,11 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
             r.Id, r.Number, r.Name ?? "", r.Price > 0 ? r.Price : 1, r.Status ?? "upcoming",
             Json.Stringify(r.Winners ?? new List<int>()), Json.Stringify(placings),
-            r.Abandoned == true ? 1 : 0, r.ClosedAt, r.ResultAt, r.Video ?? "", r.Sponsor ?? "",
+            r.Abandoned ? 1 : 0, r.ClosedAt, r.ResultAt, r.Video ?? "", r.Sponsor ?? "",
             r.ClosesAt, r.Mode == "fixed" ? "fixed" : "tote", r.CharityPct);
         foreach (var x in r.Runners ?? new List<Runner>())
             Exec("INSERT INTO runners (race_id, no, name, owner, odds, owner_paid) VALUES (?, ?, ?, ?, ?, ?)",
-                r.Id, x.No, x.Name ?? "", x.Owner ?? "", NormOdds(x.Odds), x.OwnerPaid == true ? 1 : 0);
+                r.Id, x.No, x.Name ?? "", x.Owner ?? "", NormOdds(x.Odds), x.OwnerPaid ? 1 : 0);
     }
 
     private static List<int> IntList(string? json)
@@ -300,15 +300,15 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             {
                 var rid = (string)x["race_id"]!;
                 if (!runners.TryGetValue(rid, out var list)) runners[rid] = list = new List<Runner>();
-                list.Add(new Runner { No = (int)(L(x["no"])!.Value), Name = Sx(x["name"]) ?? "", Owner = Sx(x["owner"]) ?? "", Odds = Sx(x["odds"]) ?? "", OwnerPaid = L(x["owner_paid"]).GetValueOrDefault() != 0 });
+                list.Add(new Runner { No = (int)(AsLong(x["no"])!.Value), Name = AsText(x["name"]) ?? "", Owner = AsText(x["owner"]) ?? "", Odds = AsText(x["odds"]) ?? "", OwnerPaid = AsLong(x["owner_paid"]).GetValueOrDefault() != 0 });
             }
             return Query("SELECT * FROM races ORDER BY number").Select(r =>
             {
-                var winners = IntList(Sx(r["winners"]));
+                var winners = IntList(AsText(r["winners"]));
                 List<List<int>> placings;
                 try
                 {
-                    var arr = JsonNode.Parse(Sx(r["placings"]) ?? "[]") as JsonArray ?? new JsonArray();
+                    var arr = JsonNode.Parse(AsText(r["placings"]) ?? "[]") as JsonArray ?? new JsonArray();
                     // A placings entry can be a tie group (an array) or a single number. A single
                     // number is wrapped into a one-item group.
                     placings = arr.Select(p => p is JsonArray pa
@@ -322,15 +322,15 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var id = (string)r["id"]!;
                 return new Race
                 {
-                    Id = id, Number = (int)L(r["number"])!.Value, Name = Sx(r["name"]) ?? "",
-                    Sponsor = Sx(r["sponsor"]) ?? "",
-                    Price = D(r["price"]), Status = Sx(r["status"]),
+                    Id = id, Number = (int)AsLong(r["number"])!.Value, Name = AsText(r["name"]) ?? "",
+                    Sponsor = AsText(r["sponsor"]) ?? "",
+                    Price = AsDouble(r["price"]), Status = AsText(r["status"]),
                     Winners = winners, Placings = placings,
-                    Mode = Sx(r["mode"]) ?? "tote",
-                    CharityPct = r["charity_pct"] != null ? D(r["charity_pct"]) : (double?)null,
-                    Abandoned = L(r["abandoned"]) != 0, ClosedAt = L(r["closed_at"]),
-                    ResultAt = L(r["result_at"]), ClosesAt = L(r["closes_at"]),
-                    Video = Sx(r["video"]) ?? "",
+                    Mode = AsText(r["mode"]) ?? "tote",
+                    CharityPct = r["charity_pct"] != null ? AsDouble(r["charity_pct"]) : null,
+                    Abandoned = AsLong(r["abandoned"]) != 0, ClosedAt = AsLong(r["closed_at"]),
+                    ResultAt = AsLong(r["result_at"]), ClosesAt = AsLong(r["closes_at"]),
+                    Video = AsText(r["video"]) ?? "",
                     Runners = runners.TryGetValue(id, out var rs) ? rs : new List<Runner>()
                 };
             }).ToList();
@@ -339,15 +339,15 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
 
     private static Ticket RowToTicket(Dictionary<string, object?> r) => new()
     {
-        Serial = L(r["serial"])!.Value, Code = Sx(r["code"]), Check = Sx(r["check_code"]), RaceId = Sx(r["race_id"]),
-        Horse = (int)L(r["horse"])!.Value, Units = (int)L(r["units"])!.Value, Price = D(r["price"]),
-        Amount = D(r["amount"]), SoldAt = L(r["sold_at"])!.Value, Txn = Sx(r["txn"]), Terminal = Sx(r["terminal"]),
-        Status = Sx(r["status"]), VoidedAt = L(r["voided_at"]), VoidReason = Sx(r["void_reason"]),
-        PaidAt = L(r["paid_at"]), PaidAmount = D(r["paid_amount"]), PaidBy = Sx(r["paid_by"]),
-        Reprints = (int)(L(r["reprints"]) ?? 0), Bet = string.IsNullOrEmpty(Sx(r["bet"])) ? "win" : Sx(r["bet"]),
-        Sel = r["sel"] == null ? null : IntList(Sx(r["sel"])),
-        PayMethod = string.IsNullOrEmpty(Sx(r["pay_method"])) ? "cash" : Sx(r["pay_method"]),
-        Odds = string.IsNullOrEmpty(Sx(r["odds"])) ? null : Sx(r["odds"])
+        Serial = AsLong(r["serial"])!.Value, Code = AsText(r["code"]), Check = AsText(r["check_code"]), RaceId = AsText(r["race_id"]),
+        Horse = (int)AsLong(r["horse"])!.Value, Units = (int)AsLong(r["units"])!.Value, Price = AsDouble(r["price"]),
+        Amount = AsDouble(r["amount"]), SoldAt = AsLong(r["sold_at"])!.Value, Txn = AsText(r["txn"]), Terminal = AsText(r["terminal"]),
+        Status = AsText(r["status"]), VoidedAt = AsLong(r["voided_at"]), VoidReason = AsText(r["void_reason"]),
+        PaidAt = AsLong(r["paid_at"]), PaidAmount = AsDouble(r["paid_amount"]), PaidBy = AsText(r["paid_by"]),
+        Reprints = (int)(AsLong(r["reprints"]) ?? 0), Bet = string.IsNullOrEmpty(AsText(r["bet"])) ? "win" : AsText(r["bet"]),
+        Sel = r["sel"] == null ? null : IntList(AsText(r["sel"])),
+        PayMethod = string.IsNullOrEmpty(AsText(r["pay_method"])) ? "cash" : AsText(r["pay_method"]),
+        Odds = string.IsNullOrEmpty(AsText(r["odds"])) ? null : AsText(r["odds"])
     };
 
     public List<Ticket> Tickets() => Query("SELECT * FROM tickets ORDER BY serial").Select(RowToTicket).ToList();
@@ -473,7 +473,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
     /// driven off <see cref="NumberLimits"/> and <see cref="Choices"/> so the limits cannot drift.</summary>
     public static JsonObject CleanEvent(JsonObject ev)
     {
-        var prev = DefaultEvent();
+        var defaults = DefaultEvent();
         ev["ticketPrice"] = Positive(ev["ticketPrice"], "Ticket price");
         var pct = Js.Num(ev["charityPct"]);
         // A missing or unreadable charity share becomes 0, not the built-in 20. It is then clamped
@@ -485,9 +485,9 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
         // becomes 0.1.
         ev["rounding"] = new double[] { 0.01, 0.05, 0.1, 0.5, 1 }.Contains(rounding) ? rounding : 0.1;
         foreach (var (key, lo, hi) in NumberLimits)
-            ev[key] = Clamp(ev[key], lo, hi, prev[key]);
+            ev[key] = Clamp(ev[key], lo, hi, defaults[key]);
         foreach (var (key, allowed) in Choices)
-            if (!allowed.Any(a => Js.StrictEquals(ev[key], a))) ev[key] = prev[key]?.DeepClone();
+            if (!allowed.Any(a => Js.StrictEquals(ev[key], a))) ev[key] = defaults[key]?.DeepClone();
         var names = Js.Or(ev["horseNames"]);
         // Very long horse-name lists are cut to 50,000 characters so the stored setting stays
         // bounded.
@@ -580,7 +580,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             var rid = (string)row["race_id"]!;
             sold.TryGetValue(rid, out var cur);
             cur.count += 1;
-            var sels = new List<double> { D(row["horse"]) };
+            var sels = new List<double> { AsDouble(row["horse"]) };
             if (row["sel"] != null) { try { if (JsonNode.Parse((string)row["sel"]!) is JsonArray a) sels.AddRange(a.Select(x => Js.Num(x))); } catch { } }
             // Non-finite values are dropped. A race whose tickets give no finite number gets
             // -infinity, so it never blocks shrinking.
@@ -603,8 +603,8 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             // Race numbers come from the position in the form (1, 2, …), not from the submitted
             // number.
             var number = i + 1;
-            var ixs = row["runners"] as JsonArray ?? new JsonArray();
-            var runners = ixs.Select(xn =>
+            var runnerNodes = row["runners"] as JsonArray ?? new JsonArray();
+            var runners = runnerNodes.Select(xn =>
             {
                 var x = xn as JsonObject ?? new JsonObject();
                 var odds = NormOdds(x["odds"]);
@@ -672,8 +672,8 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                     var prev = old.Runners.FirstOrDefault(y => y.No == x.No)?.OwnerPaid ?? false;
                     if (prev != x.OwnerPaid)
                     {
-                        var thing = $"Race {old.Number} #{x.No}" + (x.Name != "" ? $" {x.Name}" : "") + (x.Owner != "" ? $" ({x.Owner})" : "");
-                        Audit(x.OwnerPaid ? "owner.paid" : "owner.unpaid", thing + (x.OwnerPaid ? " — horse paid for" : " — marked not paid"), terminal);
+                        var runner = $"Race {old.Number} #{x.No}" + (x.Name != "" ? $" {x.Name}" : "") + (x.Owner != "" ? $" ({x.Owner})" : "");
+                        Audit(x.OwnerPaid ? "owner.paid" : "owner.unpaid", runner + (x.OwnerPaid ? " — horse paid for" : " — marked not paid"), terminal);
                     }
                 }
                 // Runners are replaced as a whole set. The odds and owner-paid changes were read
@@ -748,7 +748,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var race = Js.IsString(entry["raceId"]) && races.TryGetValue((string)entry["raceId"]!, out var rr) ? rr : null;
                 if (!ToteCore.CanSell(race))
                     throw new UserError($"Race {(race != null ? race.Number.ToString() : "?")} is no longer taking bets.", 400);
-                bool Horse(double n) => race!.Runners.Any(x => x.No == n);
+                bool IsRunner(double n) => race!.Runners.Any(x => x.No == n);
                 // A bet that is present but not a string becomes "\0", which no bet type matches,
                 // so it is rejected.
                 var bet = Js.Truthy(entry["bet"]) ? (Js.IsString(entry["bet"]) ? (string)entry["bet"]! : "\0") : "win";
@@ -767,7 +767,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 {
                     var selArr = entry["sel"] as JsonArray ?? new JsonArray();
                     var selNums = selArr.Select(x => x == null ? double.NaN : Js.Num(x)).ToList();
-                    if (selNums.Count != 2 || selNums[0] == selNums[1] || !Horse(selNums[0]) || !Horse(selNums[1]))
+                    if (selNums.Count != 2 || selNums[0] == selNums[1] || !IsRunner(selNums[0]) || !IsRunner(selNums[1]))
                         throw new UserError($"A forecast needs two different horses from race {race.Number}.", 400);
                     sel = selNums.Select(x => (int)x).ToList();
                     // A forecast's horse is its first selection, which is what liability and
@@ -776,7 +776,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 }
                 // Units are floored: 2.9 becomes 2. NaN and anything below 1 fail the next checks.
                 var units = Math.Floor(entry["units"] == null ? double.NaN : Js.Num(entry["units"]));   // decimals dropped (bounds-checked)
-                if (!Horse(horse)) throw new UserError($"Horse {Js.Str(horse)} is not running in race {race.Number}.", 400);
+                if (!IsRunner(horse)) throw new UserError($"Horse {Js.Str(horse)} is not running in race {race.Number}.", 400);
                 if (!(units >= 1)) throw new UserError("Invalid number of units.", 400);
                 if (units > perTicketMax) throw new UserError($"The most units on one ticket is {Js.Str(perTicketMax)} (Settings → Selling).", 400);
                 var h = (int)horse;
@@ -794,10 +794,10 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                         double already = 0;
                         foreach (var r in Query("SELECT amount, odds FROM tickets WHERE race_id = ? AND horse = ? AND status = 'valid'", race.Id, h))
                         {
-                            var o = ToteCore.ParseOdds(Sx(r["odds"]));
+                            var o = ToteCore.ParseOdds(AsText(r["odds"]));
                             // Possible payout is stake × (odds + 1). Example: £2 at 5/1 gives 2 ×
                             // 6 = £12. Void tickets and tickets without readable odds add nothing.
-                            already += o != null ? D(r["amount"]) * (o.Value + 1) : 0;
+                            already += o != null ? AsDouble(r["amount"]) * (o.Value + 1) : 0;
                         }
                         // spent adds up this slip's own lines on the same horse, since those rows
                         // are not counted in the query above. The 1e-9 allows for floating-point
@@ -920,7 +920,6 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
         Tx(() =>
         {
             var race = Race(id);
-            string[] done;
             switch (action)
             {
                 case "open":
@@ -938,7 +937,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                     if (!ToteCore.CanSell(race)) throw new UserError("The tote for this race is not open.", 400);
                     // Missing or null seconds cancel the countdown. Otherwise the value is rounded
                     // and must be between 5 and 10,800 (3 hours).
-                    double? secs = !Js.IsNull(body["seconds"]) ? (double?)Js.Round(Js.Num(body["seconds"])) : null;
+                    double? secs = !Js.IsNull(body["seconds"]) ? Js.Round(Js.Num(body["seconds"])) : null;
                     if (secs != null && (secs < 5 || secs > 10800)) throw new UserError("Choose between 5 seconds and 3 hours.", 400);
                     Exec("UPDATE races SET closes_at = ?, status = 'open' WHERE id = ?",
                         secs == null ? null : (object)(Js.Now() + (long)(secs.Value * 1000)), id);
@@ -974,7 +973,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                     if (placings.Count == 0) throw new UserError("Select the winner.", 400);
                     var settings = EventSettings();
                     var bets = Query("SELECT bet, COUNT(*) AS n FROM tickets WHERE race_id = ? AND status = 'valid' GROUP BY bet", id)
-                               .ToDictionary(r => Sx(r["bet"]) ?? "", r => (long)L(r["n"])!);
+                               .ToDictionary(r => AsText(r["bet"]) ?? "", r => (long)AsLong(r["n"])!);
                     var placedCount = placings.Sum(p => p.Count);
                     // A forecast needs a second finisher: either a joint first place or a separate
                     // second.
@@ -1010,9 +1009,9 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             }
             // The first word of the action is the verb for the audit log, and the rest is its
             // detail. That is why countdown and result change the action text above.
-            done = action.Split(' ');
-            var verb = done[0];
-            var detail = string.Join(" ", done.Skip(1));
+            var words = action.Split(' ');
+            var verb = words[0];
+            var detail = string.Join(" ", words.Skip(1));
             Audit("race." + verb, $"Race {race.Number}" + (verb == "result" ? $" won by {detail}" : (detail != "" ? $": {detail}" : "")), terminal);
         });
     }
@@ -1183,8 +1182,8 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 var number = i + 1;
                 var rp = Js.Num(r["price"]);
                 var status = Js.ToText(r["status"]);
-                var ixs = r["runners"] as JsonArray ?? new JsonArray();
-                var runners = ixs.Select((xn, k) =>
+                var runnerNodes = r["runners"] as JsonArray ?? new JsonArray();
+                var runners = runnerNodes.Select((xn, k) =>
                 {
                     var x = xn as JsonObject ?? new JsonObject();
                     var no = Js.Num(x["no"]);
@@ -1200,7 +1199,7 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
                 InsertRace(new Race
                 {
                     Id = Js.Truthy(r["id"]) ? Js.ToText(r["id"]) : ToteCore.Uid(), Number = number,
-                    Name = Js.Or(r["name"]), Price = rp > 0 ? rp : (double)price,
+                    Name = Js.Or(r["name"]), Price = rp > 0 ? rp : price,
                     Status = new[] { "upcoming", "open", "closed", "resulted" }.Contains(status) && Js.IsString(r["status"]) ? status : "upcoming",
                     Winners = NumList(r["winners"]), Placings = placings, Abandoned = Js.Truthy(r["abandoned"]),
                     ClosedAt = Js.Truthy(r["closedAt"]) ? (long)Js.Num(r["closedAt"]) : null,
@@ -1292,8 +1291,8 @@ CREATE TABLE IF NOT EXISTS audit (id INTEGER PRIMARY KEY AUTOINCREMENT, at INTEG
             if (bad != null) { try { System.IO.File.Delete(target); } catch { } throw new IOException($"the backup copy failed its check ({bad})"); }
             // Names start with the UTC stamp, so ordinal order is oldest first. Every *.sqlite in
             // the folder counts towards keep.
-            var mine = Directory.GetFiles(dir, "*.sqlite").Select(Path.GetFileName).Select(f => f!).OrderBy(f => f, StringComparer.Ordinal).ToList();
-            foreach (var old in mine.Take(Math.Max(0, mine.Count - keep)))
+            var copies = Directory.GetFiles(dir, "*.sqlite").Select(Path.GetFileName).Select(f => f!).OrderBy(f => f, StringComparer.Ordinal).ToList();
+            foreach (var old in copies.Take(Math.Max(0, copies.Count - keep)))
                 try { System.IO.File.Delete(Path.Combine(dir, old)); } catch { }
             return target;
         }
