@@ -108,11 +108,11 @@ public static class Js {
       case null: return 0;
       case JsonValue val: {
         switch (val.GetValueKind()) {
-          case System.Text.Json.JsonValueKind.Number: return val.Deserialize<double>();
-          case System.Text.Json.JsonValueKind.True: return 1;
-          case System.Text.Json.JsonValueKind.False: return 0;
-          case System.Text.Json.JsonValueKind.String: return NumStr(val.GetValue<string>());
-          case System.Text.Json.JsonValueKind.Null: return 0;
+          case JsonValueKind.Number: return val.Deserialize<double>();
+          case JsonValueKind.True: return 1;
+          case JsonValueKind.False: return 0;
+          case JsonValueKind.String: return NumStr(val.GetValue<string>());
+          case JsonValueKind.Null: return 0;
           default: return double.NaN;
         }
       }
@@ -143,15 +143,15 @@ public static class Js {
       case null: return false;
       case JsonValue val:
         switch (val.GetValueKind()) {
-          case System.Text.Json.JsonValueKind.Null: return false;
-          case System.Text.Json.JsonValueKind.False: return false;
-          case System.Text.Json.JsonValueKind.True: return true;
-          case System.Text.Json.JsonValueKind.Number: {
+          case JsonValueKind.Null: return false;
+          case JsonValueKind.False: return false;
+          case JsonValueKind.True: return true;
+          case JsonValueKind.Number: {
             double d = val.Deserialize<double>();
             return d != 0 && !double.IsNaN(d);
           }
           // Only the empty string is falsey; "0" and "false" are truthy.
-          case System.Text.Json.JsonValueKind.String: return val.GetValue<string>().Length > 0;
+          case JsonValueKind.String: return val.GetValue<string>().Length > 0;
           default: return true;
         }
       default: return true; // empty arrays/objects are truthy in JS
@@ -164,11 +164,11 @@ public static class Js {
       case null: return ifNull;
       case JsonValue val:
         switch (val.GetValueKind()) {
-          case System.Text.Json.JsonValueKind.String: return val.GetValue<string>();
-          case System.Text.Json.JsonValueKind.Number: return Str(val.Deserialize<double>());
-          case System.Text.Json.JsonValueKind.True: return "true";
-          case System.Text.Json.JsonValueKind.False: return "false";
-          case System.Text.Json.JsonValueKind.Null: return ifNull;
+          case JsonValueKind.String: return val.GetValue<string>();
+          case JsonValueKind.Number: return Str(val.Deserialize<double>());
+          case JsonValueKind.True: return "true";
+          case JsonValueKind.False: return "false";
+          case JsonValueKind.Null: return ifNull;
           default: return ifNull;
         }
       case JsonArray arr:
@@ -187,14 +187,10 @@ public static class Js {
   public static string Or(JsonNode? v) => !Truthy(v) ? "" : ToText(v);
 
   public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
-  public static bool IsString(JsonNode? v) => v is JsonValue j && j.GetValueKind() == System.Text.Json
-    .JsonValueKind.String;
-  public static bool IsNumber(JsonNode? v) => v is JsonValue j && j.GetValueKind() == System.Text.Json
-    .JsonValueKind.Number;
-  public static bool IsTrue(JsonNode? v) => v is JsonValue j && j.GetValueKind() == System.Text.Json
-    .JsonValueKind.True;
-  public static bool IsNull(JsonNode? v) => v is null || (v is JsonValue j && j.GetValueKind() == System.Text.Json
-    .JsonValueKind.Null);
+  public static bool IsString(JsonNode? v) => v is JsonValue j && j.GetValueKind() == JsonValueKind.String;
+  public static bool IsNumber(JsonNode? v) => v is JsonValue j && j.GetValueKind() == JsonValueKind.Number;
+  public static bool IsTrue(JsonNode? v) => v is JsonValue j && j.GetValueKind() == JsonValueKind.True;
+  public static bool IsNull(JsonNode? v) => v is null || (v is JsonValue j && j.GetValueKind() == JsonValueKind.Null);
 
   public static bool StrictEquals(JsonNode? v, object choice) {
     if (choice is string s) return IsString(v) && v!.GetValue<string>() == s;
@@ -212,7 +208,7 @@ public static class Js {
 
   public static string Base36(long n) {
     if (n == 0) return "0";
-    var sb = new System.Text.StringBuilder();
+    var sb = new StringBuilder();
     bool neg = n < 0;
     n = Math.Abs(n);
     // Prepending puts the most significant digit first: 36 gives "10", 35 gives "z".
