@@ -34,13 +34,13 @@ public static class CertMaker {
     Directory.CreateDirectory(dir);
     using RSA rsa = RSA.Create(2048);
     var req = new CertificateRequest("CN=ToteFlow, O=ToteFlow", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    var san2 = new SubjectAlternativeNameBuilder();
-    san2.AddDnsName("localhost");
-    san2.AddIpAddress(IPAddress.Loopback);
+    var altNames = new SubjectAlternativeNameBuilder();
+    altNames.AddDnsName("localhost");
+    altNames.AddIpAddress(IPAddress.Loopback);
     foreach (string ip in ips)
       if (IPAddress.TryParse(ip, out IPAddress? parsed))
-        san2.AddIpAddress(parsed);
-    req.CertificateExtensions.Add(san2.Build());
+        altNames.AddIpAddress(parsed);
+    req.CertificateExtensions.Add(altNames.Build());
     req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
     req.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
     // Marked as a non-CA server-auth cert only.

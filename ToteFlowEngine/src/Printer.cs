@@ -225,7 +225,7 @@ public sealed class Printer
             if (profile == "star-line")
             {
                 // Star Line mode barcode command, terminated by RS.
-                return Raw((byte)0x1B, (byte)0x62, 54, 50, 50, 0x50, bytes, (byte)0x1E, (byte)0x0A);
+                return Raw(0x1B, 0x62, 54, 50, 50, 0x50, bytes, 0x1E, 0x0A);
             }
 
             // Height 80 dots, module width 3, text position.
@@ -382,7 +382,7 @@ public sealed class Printer
 
         // A ticket with no bet type is treated as a win bet.
         var betT = string.IsNullOrEmpty(t.Bet) ? "win" : t.Bet;
-        b.Bold(true).Line("*** " + (ToteCore.BetLabel.GetValueOrDefault(betT, betT)).ToUpperInvariant() + (!string.IsNullOrEmpty(t.Odds) ? " @ " + t.Odds : "") + " ***").Bold(false);
+        b.Bold(true).Line("*** " + ToteCore.BetLabel.GetValueOrDefault(betT, betT).ToUpperInvariant() + (!string.IsNullOrEmpty(t.Odds) ? " @ " + t.Odds : "") + " ***").Bold(false);
         if (betT == "forecast" && t.Sel != null)
         {
             // First and second selected in order, each number paired with its horse.

@@ -1,19 +1,6 @@
 using System;
-using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Http;
-using System.Text.Json;
 using System.Runtime.InteropServices;
-using System.Threading.Channels;
-using Microsoft.Data.Sqlite;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 namespace ToteFlow.Engine;
 
