@@ -50,8 +50,7 @@ public partial class MainWindow : Window
         var first = new System.Threading.Tasks.TaskCompletionSource();
         // TrySetResult, not SetResult: this handler is never removed, so later navigations fire it
         // again on an already completed task.
-        EventHandler<CoreWebView2NavigationCompletedEventArgs> done = (_, _) => first.TrySetResult();
-        Web.NavigationCompleted += done;
+        Web.NavigationCompleted += (_, _) => first.TrySetResult();
         Web.NavigationCompleted += (_, _) =>
         {
             if (App.Updater != null) PostUpdateStatus(App.Updater);
