@@ -13,7 +13,6 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using ToteFlow.Engine;
 using ToteFlow.Shell;
-using Microsoft.Web.WebView2.Core;
 using Application = System.Windows.Application;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
